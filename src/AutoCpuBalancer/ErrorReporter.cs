@@ -13,9 +13,10 @@ namespace AutoCpuBalancer
     public static class ErrorReporter
     {
         /// <summary>
-        /// All reports go to this one endpoint; the local log does not depend on it.
+        /// All reports go to this one endpoint, set by ReportUrl in the config file; the local log
+        /// does not depend on it.
         /// </summary>
-        private const string API_URL = "https://cpu-reports.example/api_log_error.php";
+        private static string API_URL => RequiredProcessor.Properties.Settings.Default.ReportUrl;
         private const int MAX_MESSAGE_CHARS = 500;
         private const int MAX_DETAIL_CHARS = 4000;
         /// <summary>

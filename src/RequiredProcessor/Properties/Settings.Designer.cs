@@ -12,5 +12,14 @@ namespace RequiredProcessor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cpu-reports.example/api_log_error.php")]
+        public string ReportUrl {
+            get {
+                return ((string)(this["ReportUrl"]));
+            }
+        }
     }
 }
