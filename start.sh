@@ -3,11 +3,7 @@
 # for the error-report server on 127.0.0.1:${REPORT_PORT:-8765}.
 set -euo pipefail
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
-    apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel libgdiplus xvfb xauth
-fi
-gcc -shared -fPIC -o stubs/kernel32/libkernel32.so stubs/kernel32/kernel32.c
-export LD_LIBRARY_PATH="$PWD/stubs/kernel32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+. ./setup.sh
 dotnet build src/RequiredProcessor -c Release
 out=src/RequiredProcessor/bin/Release/net48
 
