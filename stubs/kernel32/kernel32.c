@@ -50,16 +50,17 @@ static int package_of(int cpu)
 int GetLogicalProcessorInformationEx(int relationship, unsigned char *buffer, uint32_t *length)
 {
     char online[MAX_CPUS], done[MAX_CPUS] = {0};
+    int pkg[MAX_CPUS];
     unsigned char out[48 * MAX_CPUS];   /* each package has a CPU: 32 bytes + 16 per group */
     uint32_t used = 0;
     int end = read_online(online);
     if (relationship != RELATION_PROCESSOR_PACKAGE) { *length = 0; return 0; }
+    for (int c = 0; c < end; c++) pkg[c] = online[c] ? package_of(c) : -1;
     for (int first = 0; first < end; first++) {
         if (!online[first] || done[first]) continue;
-        int pkg = package_of(first);
         uint64_t masks[MAX_CPUS / 64] = {0};
         for (int c = first; c < end; c++)
-            if (online[c] && !done[c] && package_of(c) == pkg) { masks[c / 64] |= 1ULL << (c % 64); done[c] = 1; }
+            if (online[c] && !done[c] && pkg[c] == pkg[first]) { masks[c / 64] |= 1ULL << (c % 64); done[c] = 1; }
         unsigned char *rec = out + used;
         uint16_t groups = 0;
         memset(rec, 0, 32);
