@@ -129,8 +129,8 @@ namespace AutoCpuBalancer
 
         public string SetAffinityAndVerify(IntPtr mask)
         {
-            // Holds the first failure's message so it can be reported if the per-thread path also
-            // fails.
+            // Holds the first failure's message, from the process mask or else from the per-thread
+            // path, so it can be reported if the per-thread path also fails.
             string violentError = "";
             try
             {
@@ -143,9 +143,10 @@ namespace AutoCpuBalancer
             }
             catch (Exception ex)
             {
-                // An invalid-parameter failure is returned at once without the per-thread path, so
-                // the caller can retry with a narrower mask.
-                if (ex.Message.Contains("incorrect") || ex.Message.Contains("87")) return "ParameterError";
+                // An invalid-parameter failure (Win32 error 87, whatever the message's language) is
+                // returned at once without the per-thread path, so the caller can retry with a
+                // narrower mask.
+                if ((ex as System.ComponentModel.Win32Exception)?.NativeErrorCode == 87) return "ParameterError";
                 violentError = ex.Message;
             }
 
@@ -174,7 +175,7 @@ namespace AutoCpuBalancer
                     return $"OK (Ninja: {threadsMoved} threads)";
                 }
             }
-            catch { }
+            catch (Exception ex) { if (violentError == "") violentError = ex.Message; }
             return "LỖI: " + violentError;
         }
 

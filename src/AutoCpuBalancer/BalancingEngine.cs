@@ -125,7 +125,7 @@ namespace AutoCpuBalancer
             {
                     // If HasExited cannot be read, the process is treated as still running.
                     bool exited = false; try { exited = app.NativeProcess.HasExited; } catch { exited = false; }
-                    if (exited) { _apps.Remove(app.Id); continue; }
+                    if (exited) { _apps.Remove(app.Id); _locationCache.Remove(app.Id); continue; }
 
                     app.UpdateLoad();
 
