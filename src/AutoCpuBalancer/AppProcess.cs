@@ -97,7 +97,6 @@ namespace AutoCpuBalancer
         internal static double GetSmoothingFactor(double elapsedMs)
             => 1.0 - Math.Exp(-elapsedMs / SMOOTHING_TIME_MS);
 
-        // --- CÁC HÀM CHECK MỚI ---
         public bool IsCooldownActive(int seconds)
         {
             // With LastMoveTime at MinValue the difference is huge, so a never-moved process is
@@ -114,7 +113,6 @@ namespace AutoCpuBalancer
             }
             catch { return false; }
         }
-        // -------------------------
 
         public bool SetAffinity(IntPtr mask)
         {

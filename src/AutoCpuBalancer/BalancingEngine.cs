@@ -19,12 +19,12 @@ namespace AutoCpuBalancer
 
         public IntPtr MaskLeft { get; private set; }
         public IntPtr MaskRight { get; private set; }
-        public ushort GroupLeft { get; private set; } // HP5 Fix
-        public ushort GroupRight { get; private set; } // HP5 Fix
+        public ushort GroupLeft { get; private set; }
+        public ushort GroupRight { get; private set; }
         public int CapLeft { get; private set; }
         public int CapRight { get; private set; }
 
-        // --- Topology chip: phát hiện một lần lúc khởi tạo (HP6) ---
+        // --- Topology chip: phát hiện một lần lúc khởi tạo ---
         public int ChipCount { get; private set; }
         public bool ChipCountKnown { get; private set; }
         public int TotalThreads { get; private set; }
@@ -40,7 +40,7 @@ namespace AutoCpuBalancer
         private const double ENFORCE_INTERVAL_SEC = 3;
         private const double REFRESH_INTERVAL_SEC = 5;
         private const double TOLERANCE_PERCENT = 5.0;
-        private const int MOVE_RETRY_SEC = 300; // HP1: Chan cham nham lai neu di chuyen that bai
+        private const int MOVE_RETRY_SEC = 300; // Chan cham nham lai neu di chuyen that bai
 
         private DateTime _lastGlobalActionTime = DateTime.MinValue;
         private DateTime _lastFullScanTime = DateTime.MinValue;
@@ -48,7 +48,7 @@ namespace AutoCpuBalancer
 
         private double SYSTEM_BIAS_LEFT;
 
-        private bool _isMultiGroup = false; // HP5 Fix
+        private bool _isMultiGroup = false;
 
         /// <summary>
         /// Side each process id was last placed on, true meaning left; an id missing here has no
@@ -291,7 +291,6 @@ namespace AutoCpuBalancer
             app.MoveBlockedUntil = DateTime.Now.AddSeconds(MOVE_RETRY_SEC);
         }
 
-        // HP5 Fix Wrapper
         private void ApplyAffinity(AppProcess app, bool toLeft)
         {
             if (_isMultiGroup)
@@ -300,7 +299,6 @@ namespace AutoCpuBalancer
                 app.SetAffinity(toLeft ? MaskLeft : MaskRight);
         }
 
-        // HP5 Fix Wrapper
         private string ApplyAffinityAndVerify(AppProcess app, bool toLeft)
         {
             if (_isMultiGroup)

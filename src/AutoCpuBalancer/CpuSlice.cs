@@ -22,6 +22,6 @@ namespace AutoCpuBalancer
         public CpuSlice Left;
         public CpuSlice Right;
         public bool ChipCountKnown;
-        public string Warning = "";    // HP5 Topology Warning
+        public string Warning = "";
     }
 }
