@@ -129,7 +129,7 @@ namespace AutoCpuBalancer
         {
             // Holds the first failure's message, from the process mask or else from the per-thread
             // path, so it can be reported if the per-thread path also fails.
-            string violentError = "";
+            string firstError = "";
             try
             {
                 NativeProcess.ProcessorAffinity = mask;
@@ -145,7 +145,7 @@ namespace AutoCpuBalancer
                 // returned at once without the per-thread path, so the caller can retry with a
                 // narrower mask.
                 if ((ex as System.ComponentModel.Win32Exception)?.NativeErrorCode == 87) return "ParameterError";
-                violentError = ex.Message;
+                firstError = ex.Message;
             }
 
             // Per-thread path: runs when setting the process mask threw or did not read back as
@@ -173,8 +173,8 @@ namespace AutoCpuBalancer
                     return $"OK (Ninja: {threadsMoved} threads)";
                 }
             }
-            catch (Exception ex) { if (violentError == "") violentError = ex.Message; }
-            return "LỖI: " + violentError;
+            catch (Exception ex) { if (firstError == "") firstError = ex.Message; }
+            return "LỖI: " + firstError;
         }
 
         /// <summary>

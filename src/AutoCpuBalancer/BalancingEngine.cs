@@ -46,7 +46,7 @@ namespace AutoCpuBalancer
         private DateTime _lastFullScanTime = DateTime.MinValue;
         private DateTime _lastEnforceTime = DateTime.MinValue;
 
-        private double SYSTEM_BIAS_LEFT;
+        private double _systemBiasLeft;
 
         private bool _isMultiGroup = false;
 
@@ -67,18 +67,18 @@ namespace AutoCpuBalancer
         private void InitializeTopology()
         {
             // Topology is read once in the constructor; later hardware changes are not picked up.
-            var L = CpuTopology.Detect();
-            ChipCount = L.ChipCount; ChipCountKnown = L.ChipCountKnown;
-            TotalThreads = L.TotalThreads; TopologyWarning = L.Warning;
-            GroupLeft = L.Left.Group; GroupRight = L.Right.Group;
-            CapLeft = L.Left.Count; CapRight = L.Right.Count;
-            MaskLeft = (IntPtr)L.Left.Mask; MaskRight = (IntPtr)L.Right.Mask;
+            var layout = CpuTopology.Detect();
+            ChipCount = layout.ChipCount; ChipCountKnown = layout.ChipCountKnown;
+            TotalThreads = layout.TotalThreads; TopologyWarning = layout.Warning;
+            GroupLeft = layout.Left.Group; GroupRight = layout.Right.Group;
+            CapLeft = layout.Left.Count; CapRight = layout.Right.Count;
+            MaskLeft = (IntPtr)layout.Left.Mask; MaskRight = (IntPtr)layout.Right.Mask;
             // Different groups on each half switch every move to the group-affinity path and turn
             // off periodic enforcement.
             _isMultiGroup = (GroupLeft != GroupRight);
             // Left-side bias is 20% of thread count, capped at 20, minus 10; e.g. 32 threads gives
             // 6.4 - 10 = -3.6, and 100 or more gives +10.
-            double b = TotalThreads * 0.20; if (b > 20) b = 20; SYSTEM_BIAS_LEFT = b - 10;
+            double b = TotalThreads * 0.20; if (b > 20) b = 20; _systemBiasLeft = b - 10;
         }
 
         public void UpdateAndBalance(List<string> targetNames, double deltaMs, Action<string> logger, Action<double, double> uiUpdater)
@@ -101,7 +101,7 @@ namespace AutoCpuBalancer
                 {
                     // A new process is added to the map even when placement fails, so it is not
                     // placed again on the next scan.
-                    try { foreach (Process p in Process.GetProcessesByName(name)) { try { int id = p.Id; currentPids.Add(id); if (!_apps.ContainsKey(id)) { var app = new AppProcess(p); bool toLeft = IsAnchor(app) || ChooseLeft(LastSatLeft + SYSTEM_BIAS_LEFT, LastSatRight, pendingLeft, pendingRight, newAppLoad, CapLeft, CapRight); if (TryPlace(app, toLeft)) { if (toLeft) pendingLeft++; else pendingRight++; } _apps.Add(id, app); } } catch { } }
+                    try { foreach (Process p in Process.GetProcessesByName(name)) { try { int id = p.Id; currentPids.Add(id); if (!_apps.ContainsKey(id)) { var app = new AppProcess(p); bool toLeft = IsAnchor(app) || ChooseLeft(LastSatLeft + _systemBiasLeft, LastSatRight, pendingLeft, pendingRight, newAppLoad, CapLeft, CapRight); if (TryPlace(app, toLeft)) { if (toLeft) pendingLeft++; else pendingRight++; } _apps.Add(id, app); } } catch { } }
                     }
                     catch (Exception ex) { ErrorReporter.ReportException("scan", ex); }
                 }
@@ -132,7 +132,7 @@ namespace AutoCpuBalancer
                     bool isLeft;
                     if (!_locationCache.TryGetValue(app.Id, out isLeft))
                     {
-                        bool toLeft = IsAnchor(app) || ChooseLeft(LastSatLeft + SYSTEM_BIAS_LEFT, LastSatRight, 0, 0, 0, CapLeft, CapRight);
+                        bool toLeft = IsAnchor(app) || ChooseLeft(LastSatLeft + _systemBiasLeft, LastSatRight, 0, 0, 0, CapLeft, CapRight);
                         // A process with no confirmed side counts half its load on each side and
                         // cannot be picked to move this pass.
                         if (app.IsMoveBlocked || !TryPlace(app, toLeft)) { totalLoadLeft += app.AverageLoad / 2.0; totalLoadRight += app.AverageLoad / 2.0; continue; }
@@ -161,7 +161,7 @@ namespace AutoCpuBalancer
 
             // Divides by the half's thread count; a zero capacity would give infinity or NaN here.
             double satLeft = totalLoadLeft / (double)CapLeft; double satRight = totalLoadRight / (double)CapRight;
-            double effectiveSatLeft = satLeft + SYSTEM_BIAS_LEFT; double effectiveSatRight = satRight;
+            double effectiveSatLeft = satLeft + _systemBiasLeft; double effectiveSatRight = satRight;
             LastSatLeft = satLeft; LastSatRight = satRight; LastCountLeft = leftApps.Count; LastCountRight = rightApps.Count;
             if (uiUpdater != null) uiUpdater(satLeft, satRight);
 
@@ -191,7 +191,7 @@ namespace AutoCpuBalancer
             string moveResult = ApplyAffinityAndVerify(moveApp, moveToLeft);
             // Only a confirmed move updates the cached side and starts the global cooldown.
             if (moveResult.StartsWith("OK"))
-                { _locationCache[moveApp.Id] = moveToLeft; if (logger != null) logger($"[CÂN BẰNG] {moveApp.Name} -> {targetSideName} (Load {moveLoad:F0}). Bias {SYSTEM_BIAS_LEFT:F0}%"); _lastGlobalActionTime = DateTime.Now; }
+                { _locationCache[moveApp.Id] = moveToLeft; if (logger != null) logger($"[CÂN BẰNG] {moveApp.Name} -> {targetSideName} (Load {moveLoad:F0}). Bias {_systemBiasLeft:F0}%"); _lastGlobalActionTime = DateTime.Now; }
             else if (moveResult == "ParameterError" && !_isMultiGroup)
             {
                 // ParameterError: thu mask an toan 32-bit.
@@ -309,7 +309,7 @@ namespace AutoCpuBalancer
 
         public string GetDebugInfo()
         {
-            return $"Auto Bias: {SYSTEM_BIAS_LEFT:F1}% | Apps: {_apps.Count}";
+            return $"Auto Bias: {_systemBiasLeft:F1}% | Apps: {_apps.Count}";
         }
     }
 }
