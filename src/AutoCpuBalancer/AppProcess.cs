@@ -108,8 +108,7 @@ namespace AutoCpuBalancer
         {
             try
             {
-                // Compared as long so masks are checked by value rather than by IntPtr width.
-                return (long)NativeProcess.ProcessorAffinity == (long)mask;
+                return NativeProcess.ProcessorAffinity == mask;
             }
             catch { return false; }
         }
@@ -135,9 +134,9 @@ namespace AutoCpuBalancer
                 NativeProcess.ProcessorAffinity = mask;
                 // Short pause before reading the affinity back, so the check sees the applied
                 // value.
-                System.Threading.Thread.Sleep(20);
+                Thread.Sleep(20);
                 NativeProcess.Refresh();
-                if ((long)NativeProcess.ProcessorAffinity == (long)mask) { LastMoveTime = DateTime.Now; return "OK"; }
+                if (NativeProcess.ProcessorAffinity == mask) { LastMoveTime = DateTime.Now; return "OK"; }
             }
             catch (Exception ex)
             {

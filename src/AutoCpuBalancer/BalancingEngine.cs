@@ -122,7 +122,7 @@ namespace AutoCpuBalancer
             foreach (var app in currentApps)
             {
                 try
-            {
+                {
                     // If HasExited cannot be read, the process is treated as still running.
                     bool exited = false; try { exited = app.NativeProcess.HasExited; } catch { exited = false; }
                     if (exited) { _apps.Remove(app.Id); _locationCache.Remove(app.Id); continue; }
@@ -147,7 +147,7 @@ namespace AutoCpuBalancer
                             // Reapplies the expected mask at most three times in a row; the
                             // counter resets once the mask matches again. At most one reapply
                             // happens per pass.
-                            if (!app.IsInAffinity(targetMask)) { app.EnforceFailCount++; if (app.EnforceFailCount <= 3) { ApplyAffinity(app, isLeft); aggressiveMove = true; _lastGlobalActionTime = DateTime.Now.AddSeconds(-3); } }
+                            if (!app.IsInAffinity(targetMask)) { app.EnforceFailCount++; if (app.EnforceFailCount <= 3) { ApplyAffinity(app, isLeft); aggressiveMove = true; _lastGlobalActionTime = DateTime.Now.AddSeconds(-GLOBAL_COOLDOWN_SEC); } }
                             else app.EnforceFailCount = 0;
                         }
                         catch { }
@@ -160,7 +160,7 @@ namespace AutoCpuBalancer
             if (checkEnforce) _lastEnforceTime = DateTime.Now;
 
             // Divides by the half's thread count; a zero capacity would give infinity or NaN here.
-            double satLeft = totalLoadLeft / (double)CapLeft; double satRight = totalLoadRight / (double)CapRight;
+            double satLeft = totalLoadLeft / CapLeft; double satRight = totalLoadRight / CapRight;
             double effectiveSatLeft = satLeft + _systemBiasLeft; double effectiveSatRight = satRight;
             LastSatLeft = satLeft; LastSatRight = satRight; LastCountLeft = leftApps.Count; LastCountRight = rightApps.Count;
             if (uiUpdater != null) uiUpdater(satLeft, satRight);
@@ -186,12 +186,12 @@ namespace AutoCpuBalancer
             if (bestIndex < 0) return;
 
             AppProcess moveApp = candidates[bestIndex];
-            double moveLoad = moveApp.AverageLoad; bool moveToLeft = !sourceIsLeft; string targetSideName = moveToLeft ? "Trái" : "Phải";
+            bool moveToLeft = !sourceIsLeft; string targetSideName = moveToLeft ? "Trái" : "Phải";
             if (_isMultiGroup) targetSideName += $" (G{(moveToLeft ? GroupLeft : GroupRight)})";
             string moveResult = ApplyAffinityAndVerify(moveApp, moveToLeft);
             // Only a confirmed move updates the cached side and starts the global cooldown.
             if (moveResult.StartsWith("OK"))
-                { _locationCache[moveApp.Id] = moveToLeft; if (logger != null) logger($"[CÂN BẰNG] {moveApp.Name} -> {targetSideName} (Load {moveLoad:F0}). Bias {_systemBiasLeft:F0}%"); _lastGlobalActionTime = DateTime.Now; }
+                { _locationCache[moveApp.Id] = moveToLeft; if (logger != null) logger($"[CÂN BẰNG] {moveApp.Name} -> {targetSideName} (Load {moveApp.AverageLoad:F0}). Bias {_systemBiasLeft:F0}%"); _lastGlobalActionTime = DateTime.Now; }
             else if (moveResult == "ParameterError" && !_isMultiGroup)
             {
                 // ParameterError: thu mask an toan 32-bit.

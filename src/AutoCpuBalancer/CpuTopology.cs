@@ -99,7 +99,7 @@ namespace AutoCpuBalancer
                 int cnt = SystemUtils.GetActiveProcessorCount(g);
                 // Shifting by 64 is not allowed, so a full group uses all ones; for example, 8
                 // threads give 0xFF.
-                ulong full = cnt >= 64 ? unchecked((ulong)-1L) : ((1UL << cnt) - 1UL);
+                ulong full = cnt >= 64 ? ulong.MaxValue : ((1UL << cnt) - 1UL);
                 all.Add(new CpuSlice(g, full));
             }
             if (all.Count == 0)
@@ -107,7 +107,7 @@ namespace AutoCpuBalancer
                 // rất hiếm: đoán đơn giản.
                 int threads = Math.Min(Environment.ProcessorCount, 64);
                 // With no groups reported, this guesses one group 0 of at most 64 threads.
-                ulong full = threads >= 64 ? unchecked((ulong)-1L) : ((1UL << threads) - 1UL);
+                ulong full = threads >= 64 ? ulong.MaxValue : ((1UL << threads) - 1UL);
                 all.Add(new CpuSlice(0, full));
             }
             return new List<List<CpuSlice>> { all };

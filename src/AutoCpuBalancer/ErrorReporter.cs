@@ -45,7 +45,7 @@ namespace AutoCpuBalancer
         {
             get
             {
-                return System.IO.Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "AutoCpuBalancer", "errors.log");
             }
@@ -148,7 +148,7 @@ namespace AutoCpuBalancer
             try
             {
                 string path = LogFilePath;
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 lock (Gate)
                 {
                     // Rotation happens under the same lock as the append, so two threads cannot
